@@ -6,9 +6,7 @@ namespace CALREVIK.Indicators
     using System.Drawing;
     using System.Linq;
     using ATAS.Indicators;
-    using ATAS.Indicators.Filters;
     using OFT.Attributes;
-    using OFT.Attributes.Editors;
     using OFT.Rendering.Context;
     using OFT.Rendering.Tools;
 

@@ -4,9 +4,7 @@ using System.ComponentModel.DataAnnotations;
 using System.Drawing;
 using ATAS.Indicators;
 using OFT.Attributes;
-using OFT.Attributes.Editors;
 using OFT.Rendering.Context;
-using OFT.Rendering.Settings;
 using OFT.Rendering.Tools;
 
 namespace CALREVIK.Indicators
