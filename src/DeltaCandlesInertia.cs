@@ -403,9 +403,9 @@ namespace CALREVIK.Indicators
                 decimal prevCvd = newDay ? 0m : _cvdBuf[bar - 1];
                 _cvdBuf[bar] = prevCvd + candle.Delta;
 
-                // The CVD "open" is the previous bar's CVD even on the first bar of a new day, so
-                // that bar's CVD range spans the reset jump from the prior session's close.
-                decimal cvdO = bar > 0 ? _cvdBuf[bar - 1] : _cvdBuf[bar]; // open ≈ prev close
+                // The CVD "open" is the previous bar's CVD, or zero on the first bar of a new day,
+                // so that bar's CVD range starts from the reset and not the prior session's close.
+                decimal cvdO = bar > 0 ? prevCvd : _cvdBuf[bar]; // open ≈ prev close
                 _cvdOpenBuf[bar] = cvdO;
                 _cvdHighBuf[bar] = Math.Max(cvdO, _cvdBuf[bar]);
                 _cvdLowBuf[bar]  = Math.Min(cvdO, _cvdBuf[bar]);

@@ -433,8 +433,8 @@ namespace CALREVIK.Indicators
                 // CVD session-reset (matches base indicator)
                 _cvdBuf[bar] = (isSessionBreak ? 0m : _cvdBuf[bar - 1]) + candle.Delta;
                 // At bar 0 the previous CVD is the bar's own value, so the CVD candle's open,
-                // high, low and close coincide.
-                decimal cvdPrev = bar > 0 ? _cvdBuf[bar - 1] : _cvdBuf[bar];
+                // high, low and close coincide. A session break opens the CVD candle at zero.
+                decimal cvdPrev = bar > 0 ? (isSessionBreak ? 0m : _cvdBuf[bar - 1]) : _cvdBuf[bar];
                 _cvdOpenBuf[bar] = cvdPrev;
                 _cvdHighBuf[bar] = Math.Max(cvdPrev, _cvdBuf[bar]);
                 _cvdLowBuf[bar]  = Math.Min(cvdPrev, _cvdBuf[bar]);

@@ -58,6 +58,11 @@ namespace CALREVIK.Indicators.Tests
                 candle.Time = candle.Time.AddDays(1);
             var reset = new DeltaCandlesInertia { AlphaBlend = 0m };
             Assert.True(Chart.Glow(reset, Chart.Draw(reset, twoDays), 70, reset.BottomGlowColor) > 0);
+            // The new day's CVD candles open at zero, not at the prior day's total, so once the
+            // reset bar leaves a short deviation window the buying no longer reads as a plunge.
+            reset.StdDevPeriod = 2;
+            var context = Chart.Render(reset);
+            Assert.All(Enumerable.Range(71, 9), bar => Assert.Equal(0, Chart.Glow(reset, context, bar, reset.BottomGlowColor)));
             var oneDay = new DeltaCandlesInertia { AlphaBlend = 0m };
             Assert.Equal(0, Chart.Glow(oneDay, Chart.Draw(oneDay, Chart.Quiet(80, 20m)), 70, oneDay.BottomGlowColor));
 
